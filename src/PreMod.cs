@@ -20,6 +20,7 @@ namespace RimWorldRemoteStoryteller
             var methods = typeof(System.Xml.XmlDocument).GetMethods().Where(m => m.Name.StartsWith("Load"));
             foreach (var method in methods)
             {
+                harmony.Patch(method, postfix: new HarmonyMethod(typeof(PreMod).GetMethod(nameof(Postfix), BindingFlags.NonPublic | BindingFlags.Static)));
             }
         }
         

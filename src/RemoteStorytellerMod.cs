@@ -101,6 +101,7 @@ namespace RimWorldRemoteStoryteller
         public override void ApplicationQuit()
         {
             BackgroundWorker.Stop();
+            GameStateManager.OnGameQuit();
         }
 
         public override void Update()

@@ -104,6 +104,39 @@ namespace RimWorldRemoteStoryteller.Net.Messages
         public int LastFire { get; set; }
     }
     
+    public class IncidentTargetDto
+    {
+        public string Id { get; set; }
+
+        public string Type { get; set; }
+
+        public IncidentGroupDto[] IncidentGroups { get; set; }
+    }
+
+    public class IncidentGroupDto
+    {
+        public StorytellerCompDto Comp { get; set; }
+
+        public bool Controllable { get; set; }
+
+        public bool RemoteControlled { get; set; }
+
+        public float MtbDays { get; set; }
+
+        public FireableIncidentDto[] Incidents { get; set; }
+
+        public int NextFire { get; set; }
+
+        public IncidentLogItem[] Log { get; set; }
+    }
+
+    public class IncidentLogItem
+    {
+        public string Incident { get; set; }
+
+        public int Ticks { get; set; }
+    }
+    
     public static partial class MessageFactory
     {
         public static StorytellerInfoMessage CreateStorytellerInfoMessage()
