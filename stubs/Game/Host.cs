@@ -40,7 +40,7 @@ namespace Verse
         /// <summary>Starts the game with its own content and the mod; settings are HugsLib's stored values.</summary>
         public static void Start(IDictionary<string, string> settings)
         {
-            var gameContent = new ModContentPack(Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "Content"));
+            var gameContent = new ModContentPack(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath), "Content"));
             var modContent = new ModContentPack(ModFolder);
             ContentPacks.AddRange(new[] { gameContent, modContent });
             Types.AddRange(typeof(Host).Assembly.GetTypes());
