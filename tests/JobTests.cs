@@ -173,15 +173,18 @@ public class JobTests : GameTest
     {
         Component.Reload();
         var misc = MapTracker.IncidentGroups.Single(g => g.Comp.Categories?[0].category.defName == "Misc");
+        var ships = MapTracker.IncidentGroups.Single(g => g.Comp.Comp is StorytellerComp_ShipChunkDrop);
         Component.SetEnabled(true);
         Drain();
         SendFromRelay("{\"Type\":\"SetRemoteControlledMessage\",\"Data\":{\"Enabled\":true,\"TargetGroups\":["
-                      + $"{{\"Target\":\"Map_0\",\"Group\":\"{misc.Comp.Id}\"}},{{\"Target\":\"Map_9\",\"Group\":\"{misc.Comp.Id}\"}},"
+                      + $"{{\"Target\":\"Map_0\",\"Group\":\"{misc.Comp.Id}\"}},{{\"Target\":\"Map_0\",\"Group\":\"{ships.Comp.Id}\"}},"
+                      + $"{{\"Target\":\"Map_9\",\"Group\":\"{misc.Comp.Id}\"}},"
                       + "{\"Target\":\"World\",\"Group\":\"unknown\"}]}}");
 
         var update = Next("targetUpdate");
         Assert.Equal("Map_0", (string)update["Id"]);
         Assert.True((bool)Group(update, "Misc")["RemoteControlled"]);
+        Assert.True((bool)Group(update, "ShipChunkDrop")["RemoteControlled"]);
         Flush();
         Assert.DoesNotContain("targetUpdate", Skipped);
 
@@ -201,8 +204,9 @@ public class JobTests : GameTest
     {
         Drain();
         var letter = new ChoiceLetter { Label = "Visitors", title = "Visitors arrive", Text = "Some visitors have come." };
-        Find.LetterStack.ReceiveLetter(letter, null, 0, true);
+        var printed = Printed(() => Find.LetterStack.ReceiveLetter(letter, null, 0, true));
 
+        Assert.Contains("Letter received: Visitors", printed);
         Assert.Same(letter, Find.LetterStack.LettersListForReading.Last());
         var message = Next("LetterReceived", d => (int)d["Id"] == letter.ID);
         Assert.Equal("Visitors arrive", (string)message["Title"]);
@@ -358,10 +362,17 @@ public class JobTests : GameTest
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
         };
         using var process = Process.Start(start);
-        process.StandardInput.WriteLine("quit");
-        var output = process.StandardOutput.ReadToEndAsync();
-        Assert.True(process.WaitForExit(60000), "the example did not end");
-        Assert.Contains("Quit the application", output.Result);
+        try
+        {
+            process.StandardInput.WriteLine("quit");
+            var output = process.StandardOutput.ReadToEndAsync();
+            Assert.True(process.WaitForExit(30000), "the example did not end");
+            Assert.Contains("Quit the application", output.Result);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill();
+        }
     }
 
     [Fact]
