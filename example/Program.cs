@@ -23,8 +23,16 @@ namespace Example
             Host.NewGame();
             Console.WriteLine("New game started. " + Help);
             string line;
-            while ((line = Console.ReadLine()) != null && Run(line.Trim()))
+            while ((line = Console.ReadLine()) != null)
             {
+                try
+                {
+                    if (!Run(line.Trim())) break;
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"Could not run \"{line}\": {e.Message}");
+                }
             }
             Host.ApplicationQuit();
             Console.WriteLine("Quit the application");
