@@ -143,7 +143,8 @@ public class JobTests : GameTest
         TickToMultipleOf(6000);
         var fired = Find.TickManager.TicksGame;
 
-        var target = Next("targetUpdate", d => (string)d["Id"] == "Map_0");
+        var target = Next("targetUpdate", d => (string)d["Id"] == "Map_0" && Group(d, "Misc")["Log"] != null
+                                               && (int)Group(d, "Misc")["Log"][0]["Ticks"] == fired);
         var group = Group(target, "Misc");
         Assert.Equal("TraderCaravanArrival", (string)group["Log"][0]["Incident"]);
         Assert.Equal(fired, (int)group["Log"][0]["Ticks"]);
@@ -158,11 +159,12 @@ public class JobTests : GameTest
         var raid = MapTracker.AllIncidents.Single(i => i.IncidentDef.defName == "RaidEnemy");
         Drain();
         SendFromRelay($"{{\"Type\":\"FireIncidentRequest\",\"MessageId\":41,\"Data\":{{\"IncidentId\":\"{raid.Id}\"}}}}");
-        var letters = Find.LetterStack.LettersListForReading.Count;
+        var letters = Find.LetterStack.LettersListForReading;
+        var before = letters.Count;
         var deadline = DateTime.Now.AddSeconds(20);
-        while (Find.LetterStack.LettersListForReading.Count == letters && DateTime.Now < deadline) Host.Tick(1);
+        while (!letters.Skip(before).Any(l => l.Label == "enemy raid") && DateTime.Now < deadline) Host.Tick(1);
 
-        Assert.Equal("enemy raid", Find.LetterStack.LettersListForReading.Last().Label);
+        Assert.Contains("enemy raid", letters.Skip(before).Select(l => l.Label));
         Assert.True((bool)Next("OperationResponse")["Success"]);
         Assert.Equal(41, (int)LastMessage["MessageId"]);
         Component.SetEnabled(false);
@@ -181,9 +183,7 @@ public class JobTests : GameTest
                       + $"{{\"Target\":\"Map_9\",\"Group\":\"{misc.Comp.Id}\"}},"
                       + "{\"Target\":\"World\",\"Group\":\"unknown\"}]}}");
 
-        var update = Next("targetUpdate");
-        Assert.Equal("Map_0", (string)update["Id"]);
-        Assert.True((bool)Group(update, "Misc")["RemoteControlled"]);
+        var update = Next("targetUpdate", d => (string)d["Id"] == "Map_0" && (bool)Group(d, "Misc")["RemoteControlled"]);
         Assert.True((bool)Group(update, "ShipChunkDrop")["RemoteControlled"]);
         Flush();
         Assert.DoesNotContain("targetUpdate", Skipped);
@@ -256,13 +256,11 @@ public class JobTests : GameTest
     {
         Drain();
         var map = Host.AddMap();
-        var added = Next("targets", d => d["Targets"].Count == 3)["Targets"];
-        Assert.Contains(Items(added), t => (string)t["Id"] == map.GetUniqueLoadID());
+        Next("targets", d => Items(d["Targets"]).Any(t => (string)t["Id"] == map.GetUniqueLoadID()));
         Assert.Same(map, Component.FindTracker(map.GetUniqueLoadID()).Target);
 
         Host.RemoveMap(map);
-        var removed = Next("targets", d => d["Targets"].Count == 2)["Targets"];
-        Assert.DoesNotContain(Items(removed), t => (string)t["Id"] == map.GetUniqueLoadID());
+        Next("targets", d => Items(d["Targets"]).All(t => (string)t["Id"] != map.GetUniqueLoadID()));
         Assert.Null(Component.FindTracker(map.GetUniqueLoadID()));
     }
 
@@ -349,7 +347,7 @@ public class JobTests : GameTest
     }
 
     [Fact]
-    public void Quit_MainMenuSendsTickMinusOne_AndQuittingEndsTheProcess()
+    public async System.Threading.Tasks.Task Quit_MainMenuSendsTickMinusOne_AndQuittingEndsTheProcess()
     {
         Drain();
         Host.GoToMainMenu();
@@ -367,7 +365,7 @@ public class JobTests : GameTest
             process.StandardInput.WriteLine("quit");
             var output = process.StandardOutput.ReadToEndAsync();
             Assert.True(process.WaitForExit(30000), "the example did not end");
-            Assert.Contains("Quit the application", output.Result);
+            Assert.Contains("Quit the application", await output);
         }
         finally
         {

@@ -19,8 +19,6 @@ namespace Verse
         public string description;
 
         public virtual void ResolveReferences() { }
-
-        public override string ToString() => defName;
     }
 
     public class LetterDef : Def

@@ -25,7 +25,6 @@ namespace Verse
 
     public enum LookMode
     {
-        Undefined,
         Value,
         Deep,
         Def
