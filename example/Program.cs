@@ -43,6 +43,7 @@ namespace Example
         {
             var parts = line.Split(new[] { ' ' }, 2);
             var rest = parts.Length > 1 ? parts[1].Trim() : "";
+            var file = rest == "" ? SaveFile : rest;
             switch (parts[0])
             {
                 case "":
@@ -106,12 +107,12 @@ namespace Example
                     Console.WriteLine($"Removed map {map.GetUniqueLoadID()}");
                     break;
                 case "save":
-                    Host.SaveGame(rest == "" ? SaveFile : rest);
-                    Console.WriteLine($"Saved the game to {(rest == "" ? SaveFile : rest)}");
+                    Host.SaveGame(file);
+                    Console.WriteLine($"Saved the game to {file}");
                     break;
                 case "load":
-                    Host.LoadGame(rest == "" ? SaveFile : rest);
-                    Console.WriteLine($"Loaded the game from {(rest == "" ? SaveFile : rest)}");
+                    Host.LoadGame(file);
+                    Console.WriteLine($"Loaded the game from {file}");
                     break;
                 case "menu":
                     Host.GoToMainMenu();

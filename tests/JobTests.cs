@@ -27,6 +27,10 @@ public class JobTests : GameTest
 
     private static ModBase Mod => Host.HugsLibMods.Single();
 
+    /// <summary>What init must carry: Base64 SHA-256 of PrivateGuid and the password.</summary>
+    private static string PasswordHash(string password) => Convert.ToBase64String(
+        SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(RemoteStorytellerMod.Instance.PrivateGuid + password)));
+
     [Fact]
     public void ModStart_ScansLetters_MakesTranslatedSettings_AndConnects()
     {
@@ -46,7 +50,7 @@ public class JobTests : GameTest
     public void RelayConnection_SendsInitOnEveryConnect_AndReconnectsWhenTheRelayComesBack()
     {
         var mod = RemoteStorytellerMod.Instance;
-        var expectedHash = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(mod.PrivateGuid + mod.Password)));
+        var expectedHash = PasswordHash(mod.Password);
         Fixture.RelayServer.Stop();
         Drain();
         Fixture.RelayServer.Start();
@@ -323,7 +327,7 @@ public class JobTests : GameTest
         Find.WindowStack.WindowStackOnGUI();
         Assert.Empty(Find.WindowStack.Windows);
         Assert.Equal("hunter22", mod.Password);
-        var hash = Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(mod.PrivateGuid + "hunter22")));
+        var hash = PasswordHash("hunter22");
         Next("init", d => (string)d["PasswordHash"] == hash);
     }
 

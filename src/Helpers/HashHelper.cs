@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -11,12 +12,6 @@ static class HashHelper
     public static string Hash(string value)
     {
         using var sha256 = SHA256.Create();
-        var hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(value));
-        var result = new StringBuilder(hash.Length * 2);
-        foreach (var b in hash)
-        {
-            result.Append(b.ToString("x2"));
-        }
-        return result.ToString();
+        return BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "").ToLowerInvariant();
     }
 }

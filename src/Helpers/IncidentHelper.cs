@@ -34,7 +34,7 @@ static class IncidentHelper
     {
         var items = DefDatabase<IncidentImpactDef>.AllDefs.Where(d => d.items != null).SelectMany(d => d.items!).ToList();
         var letter = incident.letterDef ?? LetterDefCodeScanner.GetLetterDef(incident);
-        var item = items.FirstOrDefault(i => i.incident != null && i.incident == incident)
+        var item = items.FirstOrDefault(i => i.incident == incident)
                    ?? items.FirstOrDefault(i => i.letter != null && i.letter == letter)
                    ?? items.FirstOrDefault(i => i.category != null && i.category == incident.category);
         return item?.impact;

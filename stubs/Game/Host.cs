@@ -88,9 +88,9 @@ namespace Verse
             Types.Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (T)Activator.CreateInstance(t, AnyInstance, null, new[] { owner }, null)).ToList();
 
-        public static void NewGame(string storyteller = null)
+        public static void NewGame()
         {
-            new Game(storyteller == null ? DefDatabase<StorytellerDef>.AllDefs.First() : DefDatabase<StorytellerDef>.GetNamed(storyteller));
+            new Game(DefDatabase<StorytellerDef>.AllDefs.First());
             StartGame();
         }
 

@@ -54,7 +54,7 @@ namespace HugsLib.Settings
 
         public SettingHandle<T> GetHandle<T>(string settingName, string title, string description, T defaultValue = default)
         {
-            var handle = new SettingHandle<T> { Title = title, Description = description, Value = defaultValue };
+            var handle = new SettingHandle<T> { Title = title, Value = defaultValue };
             if (_stored.TryGetValue(settingName, out var stored)) handle.StringValue = stored;
             Handles[settingName] = handle;
             Log.Message($"Setting {settingName}: \"{title}\" = {handle.StringValue}");
@@ -65,8 +65,6 @@ namespace HugsLib.Settings
     public abstract class SettingHandle
     {
         public string Title { get; set; }
-
-        public string Description { get; set; }
 
         public abstract string StringValue { get; set; }
     }
