@@ -332,12 +332,14 @@ public class JobTests : GameTest
     }
 
     [Fact]
-    public void SaveAndLoad_KeepTheEnabledFlagAndTheLog()
+    public void SaveAndLoad_KeepTheEnabledFlagTheLogAndTheLastFires()
     {
         Component.SetEnabled(true);
         TickToMultipleOf(6000);
         var log = MapTracker.IncidentLog.ToDictionary(p => p.Key, p => p.Value.List.Select(e => (e.Incident, e.Ticks)).ToList());
         Assert.NotEmpty(log);
+        var fired = MapTracker.AllIncidents.First(i => i.LastFire > 0);
+        var lastFire = fired.LastFire;
         var file = Path.GetTempFileName();
         Host.SaveGame(file);
 
@@ -345,7 +347,7 @@ public class JobTests : GameTest
         Host.LoadGame(file);
         Next("timeState", d => (int)d["Tick"] == -1);
         Assert.True(Component.Enabled);
-        Assert.Empty(MapTracker.Target.StoryState.lastFireTicks);
+        Assert.Equal(lastFire, MapTracker.AllIncidents.First(i => i.IncidentDef == fired.IncidentDef).LastFire);
         Assert.Equal(log, MapTracker.IncidentLog.ToDictionary(p => p.Key, p => p.Value.List.Select(e => (e.Incident, e.Ticks)).ToList()));
         Component.SetEnabled(false);
     }

@@ -342,8 +342,8 @@ namespace Verse
             Scribe_Values.Look(ref mapCount, "mapCount");
             while (Maps.Count < mapCount) MakeMap();
             Scribe.LookEach("components", components);
-            Scribe.LookEach("world", World.components);
-            for (var i = 0; i < Maps.Count; i++) Scribe.LookEach("map" + i, Maps[i].components);
+            Scribe.LookEach("world", World.components.Append<IExposable>(World.StoryState));
+            for (var i = 0; i < Maps.Count; i++) Scribe.LookEach("map" + i, Maps[i].components.Append<IExposable>(Maps[i].StoryState));
         }
     }
 

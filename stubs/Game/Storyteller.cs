@@ -335,9 +335,11 @@ namespace RimWorld
         }
     }
 
-    public class StoryState
+    public class StoryState : IExposable
     {
         public Dictionary<IncidentDef, int> lastFireTicks = new();
+
+        public void ExposeData() => Scribe_Collections.Look(ref lastFireTicks, "lastFireTicks", LookMode.Def, LookMode.Value);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Notify_IncidentFired(FiringIncident fi)
