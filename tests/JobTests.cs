@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -334,9 +335,10 @@ public class JobTests : GameTest
     [Fact]
     public void SaveAndLoad_KeepTheEnabledFlagTheLogAndTheLastFires()
     {
+        static Dictionary<string, List<(IncidentDef, int)>> Log() => MapTracker.IncidentLog.ToDictionary(p => p.Key, p => p.Value.List.Select(e => (e.Incident, e.Ticks)).ToList());
         Component.SetEnabled(true);
         TickToMultipleOf(6000);
-        var log = MapTracker.IncidentLog.ToDictionary(p => p.Key, p => p.Value.List.Select(e => (e.Incident, e.Ticks)).ToList());
+        var log = Log();
         Assert.NotEmpty(log);
         var fired = MapTracker.AllIncidents.First(i => i.LastFire > 0);
         var lastFire = fired.LastFire;
@@ -348,7 +350,7 @@ public class JobTests : GameTest
         Next("timeState", d => (int)d["Tick"] == -1);
         Assert.True(Component.Enabled);
         Assert.Equal(lastFire, MapTracker.AllIncidents.First(i => i.IncidentDef == fired.IncidentDef).LastFire);
-        Assert.Equal(log, MapTracker.IncidentLog.ToDictionary(p => p.Key, p => p.Value.List.Select(e => (e.Incident, e.Ticks)).ToList()));
+        Assert.Equal(log, Log());
         Component.SetEnabled(false);
     }
 

@@ -211,7 +211,7 @@ public class RuleTests : GameTest
             Component.SetEnabled(true);
             Component.IncidentTracker.Reload();
             Component.IncidentTracker.Update();
-            Assert.All(MapTracker.AllIncidents.Where(_ => true), i => Assert.True(i.CanFire));
+            Assert.All(MapTracker.AllIncidents, i => Assert.True(i.CanFire));
         }
         finally
         {

@@ -19,7 +19,6 @@ namespace Verse
         Inactive,
         Saving,
         LoadingVars,
-        ResolvingCrossRefs,
         PostLoadInit
     }
 
