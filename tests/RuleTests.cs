@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using LitJson;
@@ -279,26 +281,32 @@ public class RuleTests : GameTest
     }
 
     [Fact]
-    public void Reconnects_AfterHalfASecond_ThenFiveSeconds()
+    public void FailedConnects_InstallNoConnection_AndAreRetriedAfterHalfASecond_ThenFiveSeconds()
     {
         var handler = new WebSocketConnectionHandler();
+        var changes = 0;
+        handler.ConnectionChanged += () => changes++;
+        // A socket that closes each connection at once, so that every handshake fails.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
         var attempts = new List<DateTime>();
-        handler.ConnectionChanged += () =>
-        {
-            if (handler.Connected) lock (attempts) attempts.Add(DateTime.Now);
-        };
-        handler.SetServerUrl($"http://127.0.0.1:{GameFixture.FreePort()}");
+        handler.SetServerUrl($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
         handler.Start();
         try
         {
-            var deadline = DateTime.Now.AddSeconds(30);
-            while (attempts.Count < 3 && DateTime.Now < deadline) Thread.Sleep(50);
+            while (attempts.Count < 3 && listener.Server.Poll(30_000_000, SelectMode.SelectRead))
+            {
+                listener.AcceptTcpClient().Close();
+                attempts.Add(DateTime.Now);
+            }
         }
         finally
         {
             handler.Stop();
+            listener.Stop();
         }
 
+        Assert.Equal(0, changes);
         Assert.True(attempts.Count >= 3);
         Assert.InRange((attempts[1] - attempts[0]).TotalMilliseconds, 450, 3000);
         Assert.InRange((attempts[2] - attempts[1]).TotalMilliseconds, 4500, 8000);

@@ -180,12 +180,12 @@ namespace RimWorldRemoteStoryteller.Components
 
         /// <summary>
         /// Story state only keeps the last fire per incident, so a fresh log gets at most one entry
-        /// per incident, in no set order.
+        /// per incident. They are added oldest first, so the newest ends up at the front.
         /// </summary>
         private void SyncLastFired()
         {
             var st = Target.StoryState;
-            foreach (var kvp in st.lastFireTicks)
+            foreach (var kvp in st.lastFireTicks.OrderBy(kvp => kvp.Value))
             {
                 // Incidents not offered by any current group are left out of the log.
                 var compId = FindCompIdForIncident(kvp.Key);

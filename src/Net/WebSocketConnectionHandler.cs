@@ -84,7 +84,10 @@ namespace RimWorldRemoteStoryteller.Net
                 ServerUrl = serverUrl;
                 // A new URL starts with a fresh backoff history. Close and Set interrupt the
                 // current connection and the pending wait.
-                _connectionAttempts.Clear();
+                lock (_connectionAttempts)
+                {
+                    _connectionAttempts.Clear();
+                }
                 _connection?.Close();
                 _waitEvent.Set();
             }
@@ -138,6 +141,7 @@ namespace RimWorldRemoteStoryteller.Net
             catch (Exception e)
             {
                 ModLogger.Warning(e.ToString());
+                return;
             }
 
             _connection = connection;
@@ -158,19 +162,22 @@ namespace RimWorldRemoteStoryteller.Net
 
         private void OnConnectionAttempt()
         {
-            _connectionAttempts.Add(DateTime.Now);
-            // Attempts older than the longest delay plus 10 s (70 s) are forgotten, and at most 8
-            // are kept.
-            var threshold = DateTime.Now.AddMilliseconds(-(_reconnectDelays.Last() + 10_000));
-            while (_connectionAttempts.Count > 0 && _connectionAttempts[0] < threshold ||
-                   _connectionAttempts.Count > _reconnectDelays.Length)
+            lock (_connectionAttempts)
             {
-                _connectionAttempts.RemoveAt(0);
-            }
+                _connectionAttempts.Add(DateTime.Now);
+                // Attempts older than the longest delay plus 10 s (70 s) are forgotten, and at most
+                // 8 are kept.
+                var threshold = DateTime.Now.AddMilliseconds(-(_reconnectDelays.Last() + 10_000));
+                while (_connectionAttempts.Count > 0 && _connectionAttempts[0] < threshold ||
+                       _connectionAttempts.Count > _reconnectDelays.Length)
+                {
+                    _connectionAttempts.RemoveAt(0);
+                }
 
-            var delay = _reconnectDelays[Math.Min(_connectionAttempts.Count, _reconnectDelays.Length - 1)];
-            _nextConnectTime = DateTime.Now.AddMilliseconds(delay);
-            ModLogger.TraceFormat("Connection attempt count {0}", _connectionAttempts.Count);
+                var delay = _reconnectDelays[Math.Min(_connectionAttempts.Count, _reconnectDelays.Length - 1)];
+                _nextConnectTime = DateTime.Now.AddMilliseconds(delay);
+                ModLogger.TraceFormat("Connection attempt count {0}", _connectionAttempts.Count);
+            }
         }
 
         private void WaitUntilNextConnectAttempt()
