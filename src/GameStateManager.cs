@@ -38,7 +38,7 @@ namespace RimWorldRemoteStoryteller
         }
 
         /// <summary>
-        /// On every connection change the full world, director and target state is sent again, then
+        /// On every connection change the full world, storyteller and target state is sent again, then
         /// the time state.
         /// </summary>
         private static void ConnectionChanged()
@@ -66,7 +66,7 @@ namespace RimWorldRemoteStoryteller
         }
 
         /// <summary>
-        /// Sends nothing when no game is loaded, since every message here needs the director
+        /// Sends nothing when no game is loaded, since every message here needs the storyteller
         /// component.
         /// </summary>
         public static void OnRemoteStorytellerReloaded()
@@ -85,14 +85,14 @@ namespace RimWorldRemoteStoryteller
         {
             ModLogger.Trace("OnRemoteStorytellerDisposed");
             
-            _connection.SendMessage("timeState", MessageFactory.CreateGameStateMessage());
+            _connection.SendMessage("timeState", MessageFactory.CreateTimeStateMessage());
         }
 
         public static void OnRemoteStorytellerUpdated()
         {
             ModLogger.Trace("OnRemoteStorytellerUpdated");
             
-            _connection.SendMessage("timeState", MessageFactory.CreateGameStateMessage());
+            _connection.SendMessage("timeState", MessageFactory.CreateTimeStateMessage());
         }
 
         public static void OnTrackerChanged(IncidentTargetTracker tracker)
@@ -113,7 +113,7 @@ namespace RimWorldRemoteStoryteller
         {
             ModLogger.Trace("OnGameSpeedChanged");
             
-            _connection.SendMessage("timeState", MessageFactory.CreateGameStateMessage());
+            _connection.SendMessage("timeState", MessageFactory.CreateTimeStateMessage());
         }
 
         public static void OnLetterReceived(Letter letter)

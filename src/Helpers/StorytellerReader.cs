@@ -26,9 +26,9 @@ static class StorytellerReader
         var comps = new List<StorytellerCompInfo>();
         foreach (var c in Find.Storyteller.storytellerComps)
         {
-            if (c is StorytellerComp_CategoryMTB comp1)
+            if (c is StorytellerComp_CategoryMTB categoryMtbComp)
             {
-                var props = (StorytellerCompProperties_CategoryMTB)comp1.props;
+                var props = (StorytellerCompProperties_CategoryMTB)categoryMtbComp.props;
                 var info = new StorytellerCompInfo
                 {
                     Comp = c,
@@ -38,9 +38,9 @@ static class StorytellerReader
                 AssignCompId(info);
                 comps.Add(info);
             }
-            else if (c is StorytellerComp_Disease comp2)
+            else if (c is StorytellerComp_Disease diseaseComp)
             {
-                var props = (StorytellerCompProperties_Disease)comp2.props;
+                var props = (StorytellerCompProperties_Disease)diseaseComp.props;
                 var info = new StorytellerCompInfo
                 {
                     Comp = c,
@@ -51,9 +51,9 @@ static class StorytellerReader
                 AssignCompId(info);
                 comps.Add(info);
             }
-            else if (c is StorytellerComp_OnOffCycle comp3)
+            else if (c is StorytellerComp_OnOffCycle onOffCycleComp)
             {
-                var props = (StorytellerCompProperties_OnOffCycle)comp3.props;
+                var props = (StorytellerCompProperties_OnOffCycle)onOffCycleComp.props;
                 var info = new StorytellerCompInfo
                 {
                     Comp = c,
@@ -96,9 +96,9 @@ static class StorytellerReader
                 AssignCompId(info);
                 comps.Add(info);
             }
-            else if (c is StorytellerComp_RandomMain comp4)
+            else if (c is StorytellerComp_RandomMain randomMainComp)
             {
-                var props = (StorytellerCompProperties_RandomMain)comp4.props;
+                var props = (StorytellerCompProperties_RandomMain)randomMainComp.props;
                 var info = new StorytellerCompInfo
                 {
                     Comp = c,
@@ -111,9 +111,9 @@ static class StorytellerReader
                 AssignCompId(info);
                 comps.Add(info);
             }
-            else if (c is StorytellerComp_ShipChunkDrop comp5)
+            else if (c is StorytellerComp_ShipChunkDrop shipChunkDropComp)
             {
-                var props = (StorytellerCompProperties_ShipChunkDrop)comp5.props;
+                var props = (StorytellerCompProperties_ShipChunkDrop)shipChunkDropComp.props;
                 var info = new StorytellerCompInfo
                 {
                     Comp = c,

@@ -39,10 +39,10 @@ namespace RimWorldRemoteStoryteller.Patches
 
             // The branch after the ProgramState check is taken to be within the next five
             // instructions, and its target is where the options go.
-            CodeInstruction label = code.Skip(index).Take(5).FirstOrDefault(i => i.Branches(out _));
-            if (label == null) throw new System.ApplicationException("Unable to find target label");
+            CodeInstruction branch = code.Skip(index).Take(5).FirstOrDefault(i => i.Branches(out _));
+            if (branch == null) throw new System.ApplicationException("Unable to find target label");
             
-            index = code.FindIndex(i => i.labels.Contains((Label)label.operand));
+            index = code.FindIndex(i => i.labels.Contains((Label)branch.operand));
             if (index == -1) throw new System.ApplicationException("Unable to find target instruction");
 
             // Argument 4 is taken to be the Listing_Standard passed to AddOptions.

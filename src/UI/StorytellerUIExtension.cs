@@ -12,7 +12,7 @@ namespace RimWorldRemoteStoryteller.UI
         private static Texture2D _remoteTexture;
         
         /// <summary>
-        /// Called by injected code while the director screen draws. This assumes a game exists,
+        /// Called by injected code while the storyteller screen draws. This assumes a game exists,
         /// because Current.Game is used without a null check.
         /// </summary>
         public static void AddOptions(Listing_Standard infoListing)
@@ -51,7 +51,7 @@ namespace RimWorldRemoteStoryteller.UI
             
             GUI.DrawTexture(rect, _remoteTexture);
             
-            // The director portrait is drawn at 60% size, centred across and flush with the
+            // The storyteller portrait is drawn at 60% size, centred across and flush with the
             // bottom. For example, a 100x100 rect gives a 60x60 overlay at x+20, y+40.
             int overlayWidth = (int)(rect.width * 0.6f);
             int overlayHeight = (int)(rect.height * 0.6f);

@@ -137,7 +137,7 @@ namespace RimWorldRemoteStoryteller.Net.Messages
             };
         }
 
-        public static TimeStateMessage CreateGameStateMessage()
+        public static TimeStateMessage CreateTimeStateMessage()
         {
             // With no game loaded, only Tick is set, to -1. GameSpeed is 0 and Date is null.
             if (Verse.Current.Game?.World == null || Verse.Find.TickManager == null)
