@@ -146,7 +146,7 @@ namespace RimWorldRemoteStoryteller.Components
             var predictedTicks = new List<float>();
 
             // MTB in ticks
-            var mtbTicks = group.MtbDays * 60000;
+            var mtbTicks = group.MtbDays * GenDate.TicksPerDay;
 
             // Predict the next 3 occurances
             for (var i = 0; i < 3; i++)

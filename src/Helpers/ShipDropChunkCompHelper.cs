@@ -16,7 +16,7 @@ static class ShipDropChunkCompHelper
     /// </summary>
     public static float ShipChunkDropMTBDays()
     {
-        var yearsPassed = Find.TickManager.TicksGame / 3600000f;
+        var yearsPassed = Find.TickManager.TicksGame / (float)GenDate.TicksPerYear;
         if (yearsPassed > 10f)
             yearsPassed = 2.75f;
         return MtbDaysByYearsPassed.Evaluate(yearsPassed);

@@ -359,6 +359,7 @@ namespace RimWorld
     {
         public const int TicksPerDay = 60000;
         public const int TicksPerHour = 2500;
+        public const int TicksPerYear = 3600000;
         private static readonly string[] Quadrums = { "Aprimay", "Jugust", "Septober", "Decembary" };
 
         public static float DaysPassedSinceSettleFloat => Find.TickManager.TicksGame / (float)TicksPerDay;
