@@ -51,10 +51,7 @@ namespace RimWorldRemoteStoryteller.Components
         {
             // Assumes the comps were read before any reload; a null result would throw when the
             // groups are read below.
-            var targetData = StorytellerReader.GetIncidentTargetInfo(Target)!;
-
-
-            TargetInfo = targetData;
+            TargetInfo = StorytellerReader.GetIncidentTargetInfo(Target)!;
 
             // The log is built from the story state only when nothing was loaded from the save; a
             // loaded save sets _loaded and keeps its own log.

@@ -174,7 +174,7 @@ namespace RimWorldRemoteStoryteller.Net.Messages
         public static WorldStateMessage CreateWorldStateMessage()
         {
             RimWorld.Faction playerFaction = Verse.Find.FactionManager.OfPlayer;
-            var result = new WorldStateMessage
+            return new WorldStateMessage
             {
                 PlayerFactionName = playerFaction?.Name,
                 WorldName = Verse.Find.World?.info.name,
@@ -187,7 +187,6 @@ namespace RimWorldRemoteStoryteller.Net.Messages
                     }
                 ).ToArray(),
             };
-            return result;
         }
 
         public static MapDto CreateMapDto(Verse.Map map, RimWorld.Faction faction)

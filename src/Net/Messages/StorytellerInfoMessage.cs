@@ -160,14 +160,13 @@ namespace RimWorldRemoteStoryteller.Net.Messages
 
         public static StorytellerCompDto CreateStorytellerCompDto(StorytellerCompInfo storytellerCompInfo)
         {
-            var result = new StorytellerCompDto
+            return new StorytellerCompDto
             {
                 Id = storytellerCompInfo.Id,
                 Name = storytellerCompInfo.Comp.GetType().Name,
                 CategoryInfos = storytellerCompInfo.Categories?.Select(c => CreateStorytellerCompCategoryDto(c)).ToArray(),
                 Incident = storytellerCompInfo.Incident != null ? CreateIncidentDto(storytellerCompInfo.Incident): null,
             };
-            return result;
         }
         
         public static StorytellerCompCategoryDto CreateStorytellerCompCategoryDto(RimWorld.IncidentCategoryEntry categoryEntry)
@@ -203,7 +202,7 @@ namespace RimWorldRemoteStoryteller.Net.Messages
 
         public static IncidentTargetDto CreateIncidentTargetDto(IncidentTargetTracker tracker)
         {
-            var result = new IncidentTargetDto()
+            return new IncidentTargetDto()
             {
                 Id = tracker.Target.GetUniqueLoadID(),
                 Type = tracker.Target.GetType().Name,
@@ -217,12 +216,11 @@ namespace RimWorldRemoteStoryteller.Net.Messages
                         })
                         .ToArray()
             };
-            return result;
         }
         
         public static IncidentGroupDto CreateIncidentGroupDto(IncidentGroupInfo group, CompIncidentLogList log)
         {
-            var result = new IncidentGroupDto
+            return new IncidentGroupDto
             {
                 Comp = CreateStorytellerCompDto(group.Comp),
                 Controllable = group.Controllable,
@@ -236,7 +234,6 @@ namespace RimWorldRemoteStoryteller.Net.Messages
                     Ticks = i.Ticks,
                 }).ToArray()
             };
-            return result;
         }
 
         public static LetterMessage CreateLetterMessage(Verse.Letter letter)
